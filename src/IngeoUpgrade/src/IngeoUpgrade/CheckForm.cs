@@ -1,0 +1,8 @@
+namespace IngeoUpgrade
+{
+    using System.Windows.Forms;
+
+    public class CheckForm : Form
+    {
+    }
+}
