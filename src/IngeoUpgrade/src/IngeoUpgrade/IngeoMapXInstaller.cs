@@ -191,8 +191,11 @@ namespace IngeoUpgrade
             p.StartInfo.UseShellExecute = true;
             p.Start();
             Thread.Sleep(5000);
-            p.CloseMainWindow();
-            p.Kill();
+            if (!p.HasExited)
+            {
+                p.CloseMainWindow();
+                p.Kill();
+            }
         }
 
         private void FixConfig()

@@ -2,6 +2,7 @@ namespace IngeoUpgrade.Tests
 {
     using System;
     using System.Collections;
+    using System.Configuration.Install;
     using System.IO;
     using System.Reflection;
     using System.Reflection.Emit;
@@ -62,6 +63,35 @@ namespace IngeoUpgrade.Tests
             config = Config("OtherNetDir.cfg", "D:\\BDE\\");
             Install();
             Assert.Equal(Latin1("[BDE]\u00C0\u0000NET DIR\u0000\u0001\u0004D:\\BDE\\\u0000\u00FFrest"), File.ReadAllBytes(config));
+        }
+
+        [Fact]
+        public void InstallRegistersIngeoMapXThroughRegsvr32()
+        {
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../../../stubs"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "regsvr32") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            string root = InstallIngeo("MapXIngeo");
+            Assert.Equal("Не найден файл ingeomapx.ocx. Переустановите ГИС Ингео.", Refusal<InstallException>());
+
+            string ocx = Path.Combine(root, "ingeomapx.ocx");
+            File.Copy(Path.Combine(stubs, "Ingeo/bin/ingeomapx.ocx"), ocx);
+            Install();
+            string clsid = Registry.GetValue(@"HKEY_CLASSES_ROOT\IngeoMapX.IngeoMapXControl\Clsid", null, null) as string;
+            Assert.Contains(">" + ocx + "<", RegisteredMapX(clsid));
+
+            Set(Registry.ClassesRoot, @"CLSID\" + clsid + @"\InprocServer32", "", MakeFile(Path.Combine(Temp, "OldMapX"), "ingeomapx.ocx", "4.4.4.1"));
+            Install();
+            Assert.Contains(">" + ocx + "<", RegisteredMapX(clsid));
+
+            MakeFile(root, "ingeomapx.ocx", "4.4.0.242");
+            Assert.Contains("Версия 4.4.0.242 ingeomapx.ocx является ошибочной.", Refusal<InstallException>());
+        }
+
+        // Mono's Registry.GetValue leaves its keys open, and an open key keeps its values cached:
+        // what regsvr32 wrote since is read from the registry's own file (Mono keeps key names in lower case).
+        private static string RegisteredMapX(string clsid)
+        {
+            return File.ReadAllText(Path.Combine(Temp, "registry/ClassesRoot/clsid", clsid.ToLowerInvariant(), "inprocserver32/values.xml"));
         }
 
         private static void Install()
