@@ -54,15 +54,15 @@ namespace IngeoUpgrade.Tests
             InstallIngeo("BdeIngeo");
             Set(Registry.ClassesRoot, @"IngeoMapX.IngeoMapXControl\Clsid", "", Clsid);
             Set(Registry.ClassesRoot, @"CLSID\" + Clsid + @"\InprocServer32", "", MakeFile(Path.Combine(Temp, "BdeMapX"), "ingeomapx.ocx", "4.4.5.0"));
-            Environment.CurrentDirectory = Temp;
+            Environment.CurrentDirectory = Temp; // where FixConfig creates the folder C:\NET\ on this system
 
             string config = Config("RootNetDir.cfg", "C:\\");
             Install();
-            Assert.Equal(Latin1("[BDE]\u00C0\u0000NET DIR\u0000\u0001\u0004C:\\NET\\\u0000\u00FFrest"), File.ReadAllBytes(config));
+            Assert.Equal(BdeConfig("C:\\NET\\"), File.ReadAllBytes(config));
 
             config = Config("OtherNetDir.cfg", "D:\\BDE\\");
             Install();
-            Assert.Equal(Latin1("[BDE]\u00C0\u0000NET DIR\u0000\u0001\u0004D:\\BDE\\\u0000\u00FFrest"), File.ReadAllBytes(config));
+            Assert.Equal(BdeConfig("D:\\BDE\\"), File.ReadAllBytes(config));
         }
 
         [Fact]
@@ -115,14 +115,15 @@ namespace IngeoUpgrade.Tests
         private static string Config(string name, string netDir)
         {
             string path = Path.Combine(Temp, name);
-            File.WriteAllBytes(path, Latin1("[BDE]\u00C0\u0000NET DIR\u0000\u0001\u0004" + netDir + "\u0000\u00FFrest"));
+            File.WriteAllBytes(path, BdeConfig(netDir));
             Set(Registry.LocalMachine, @"Software\Borland\Database Engine", "CONFIGFILE01", path);
             return path;
         }
 
-        private static byte[] Latin1(string text)
+        // Bytes before NET DIR, three bytes, the folder, NUL, bytes after; Latin-1 keeps each char one byte.
+        private static byte[] BdeConfig(string netDir)
         {
-            return Encoding.GetEncoding("iso-8859-1").GetBytes(text);
+            return Encoding.GetEncoding("iso-8859-1").GetBytes("[BDE]\u00C0\u0000NET DIR\u0000\u0001\u0004" + netDir + "\u0000\u00FFrest");
         }
 
         private static void Set(RegistryKey root, string name, string valueName, string value)
