@@ -145,8 +145,8 @@ namespace IngeoUpgrade
 
             if (File.Exists(mapxPath))
             {
-                FileVersionInfo versionFileInfoOld = FileVersionInfo.GetVersionInfo(mapxPath);
-                if (versionFileInfoOld.FileVersion == ERROR_MAPX_VERSION)
+                FileVersionInfo mapxVersionInfo = FileVersionInfo.GetVersionInfo(mapxPath);
+                if (mapxVersionInfo.FileVersion == ERROR_MAPX_VERSION)
                 {
                     throw new InstallException(String.Format("Не удалось зарегистрировать ingeomapx.ocx. Версия {0} ingeomapx.ocx является ошибочной. " +
                         "Пожалуйста, обратитесь к фирме Интегро за корректной версией (на сайт integro.ru), либо свяжитесь с нами для решения проблемы.", ERROR_MAPX_VERSION));
